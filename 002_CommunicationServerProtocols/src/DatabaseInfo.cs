@@ -30,12 +30,12 @@ namespace CommunicationServer.Protocols
 
         private bool SetUpName(XmlElement xmlElement)
         {
-            XmlNode nameNode = xmlElement.SelectSingleNode(DatabaseHelper.SystemTableNodeType);
+            XmlElement nameNode = xmlElement.SelectSingleNode(DatabaseHelper.SystemTableNodeType) as XmlElement;
             if (nameNode == null)
             {
                 return false;
             }
-            Name = nameNode.Value;
+            Name = nameNode.GetAttribute("FileName");
             return true;
         }
 

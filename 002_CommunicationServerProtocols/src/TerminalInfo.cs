@@ -9,7 +9,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text;
 using BeHwApiProvider;
-using Utilities.Validation;
+using Weldera.EPC.Utilities.Validation;
 
 namespace CommunicationServer.Protocols
 {
@@ -67,6 +67,11 @@ namespace CommunicationServer.Protocols
             if (string.IsNullOrEmpty(TerminalHwID))
             {
                 TerminalHwID = m_BeHwApi.HwType.ToString();
+            }
+
+            if (string.IsNullOrEmpty(ImageVersion))
+            {
+                ImageVersion = GetImageVersion();
             }
 
             if (string.IsNullOrEmpty(ActiveIME))

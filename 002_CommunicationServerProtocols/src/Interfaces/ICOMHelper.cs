@@ -1,0 +1,11 @@
+using System;
+
+namespace CommunicationServer.Protocols.Interfaces
+{
+    public interface ICOMHelper : IDisposable
+    {
+        bool ShouldSelfRegister();
+
+        void SelfUnregister();
+    }
+}
