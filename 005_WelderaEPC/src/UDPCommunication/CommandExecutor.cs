@@ -16,6 +16,8 @@ namespace Weldera.EPC.UDPCommunication
         private const string ProjectKey = @"SOFTWARE\Beijers\Project";
         private const string CommunicationServerProcess = "CommunicationServer";
         private static readonly string s_Folder = Path.GetDirectoryName(typeof(CommandExecutor).Assembly.Location);
+        private static readonly string s_LogFile = Path.Combine(s_Folder, "TargetControlService.log");
+        private static readonly string s_SendRebootedToFile = Path.Combine(s_Folder, "SendRebootedTo.txt");
         private static readonly object s_Lock = new object();
         private static Process s_Project;
 
@@ -23,8 +25,7 @@ namespace Weldera.EPC.UDPCommunication
         {
             lock (s_Lock)
             {
-                File.AppendAllText(Path.Combine(s_Folder, "TargetControlService.log"),
-                                   string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1}{2}", DateTime.Now, text, Environment.NewLine));
+                File.AppendAllText(s_LogFile, string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1}{2}", DateTime.Now, text, Environment.NewLine));
             }
         }
 
@@ -91,19 +92,17 @@ namespace Weldera.EPC.UDPCommunication
         {
             get
             {
-                string path = Path.Combine(s_Folder, "SendRebootedTo.txt");
-                return File.Exists(path) ? File.ReadAllText(path).Trim() : string.Empty;
+                return File.Exists(s_SendRebootedToFile) ? File.ReadAllText(s_SendRebootedToFile).Trim() : string.Empty;
             }
             set
             {
-                string path = Path.Combine(s_Folder, "SendRebootedTo.txt");
                 if (string.IsNullOrEmpty(value))
                 {
-                    File.Delete(path);
+                    File.Delete(s_SendRebootedToFile);
                 }
                 else
                 {
-                    File.WriteAllText(path, value);
+                    File.WriteAllText(s_SendRebootedToFile, value);
                 }
             }
         }
