@@ -45,7 +45,10 @@ namespace CommunicationServer
                 }
                 catch (Exception ex)
                 {
+                    // Without a listener there is nothing to show: the process ends, and so
+                    // releases the instance name.
                     MessageBox.Show(ex.Message);
+                    Shutdown();
                 }
             }
             else
