@@ -76,7 +76,11 @@ namespace Weldera.EPC.TargetControlService
 	        m_ReadersWriterLock.EnterWriteLock();
 	        try
 	        {
+	            // An OnStop that came first has cancelled, and a server made now would never be
+	            // torn down.
+	            if (m_CancellationTokenSource.IsCancellationRequested) return;
 	            CreateUDPServer();
+	            m_Started = true;
 	        }
 	        catch (Exception e)
 	        {
@@ -88,7 +92,6 @@ namespace Weldera.EPC.TargetControlService
 	        {
 	            m_ReadersWriterLock.ExitWriteLock();
 	        }
-	        m_Started = true;
 	        CommandExecutor.VerboseLog("CreateUDPServer done");
 	    }
 
@@ -174,7 +177,11 @@ namespace Weldera.EPC.TargetControlService
             {
                 // Without this, Exited is not raised.
                 winLogonProcess.EnableRaisingEvents = true;
-                winLogonProcess.Exited += (sender, args) => ReStartupProjectOnLoginTask(winLogonPid);
+                winLogonProcess.Exited += (sender, args) =>
+                {
+                    winLogonProcess.Dispose();
+                    ReStartupProjectOnLoginTask(winLogonPid);
+                };
             }
             else
             {
@@ -185,6 +192,8 @@ namespace Weldera.EPC.TargetControlService
         private void ReStartupProjectOnLoginTask(int winLogonPid)
         {
             CommandExecutor.VerboseLog("User session considered logged out, winlogon-process with pid " + winLogonPid + " terminated");
+            // Once OnStop has cancelled, no new cycle starts.
+            if (m_CancellationTokenSource.IsCancellationRequested) return;
             // Replaces m_ProjectStartTask, so OnStop waits on the newest cycle.
             StartupProjectOnLoginTask();
         }

@@ -27,7 +27,9 @@ namespace Weldera.EPC.UDPCommunication
             m_Listener = listener;
 
 
-            ThreadStart myThreadDelegate = new ThreadStart(Execute);
+            // Each worker is handed its own socket, so a later connection can't take the place of
+            // an earlier one in m_Socket.
+            ThreadStart myThreadDelegate = new ThreadStart(() => Execute(socket));
             m_Thread = new Thread(myThreadDelegate);
             m_Thread.Name = "SocketServerBackground";
             m_Thread.IsBackground = true;
@@ -37,11 +39,11 @@ namespace Weldera.EPC.UDPCommunication
         /// <summary>
         /// This is a background thread that executes all the messages received from the client
         /// </summary>
-        private void Execute()
+        private void Execute(Socket socket)
         {
             CommandExecutor.VerboseLog("SocketServer SocketServerBackground thread");
             m_Listener.Start();
-            Stream stream = new NetworkStream(m_Socket);
+            Stream stream = new NetworkStream(socket);
 
             SetupBinaryWriter(stream);
 
@@ -63,7 +65,7 @@ namespace Weldera.EPC.UDPCommunication
             finally
             {
                 CommandExecutor.VerboseLog("SocketServer SocketServerBackground closing socket ");
-                m_Socket.Close();
+                socket.Close();
 
                 FireDisconnected("");
             }

@@ -44,7 +44,7 @@ namespace Weldera.EPC.Utilities.ReflectionHelpers
         {
             Assert.IsNotNull(methodExpression, "The value cannot be null");
             MethodCallExpression methodCallExpression =
-                (MethodCallExpression)methodExpression.Body;
+                methodExpression.Body as MethodCallExpression;
             
             Assert.IsNotNull(methodCallExpression, "The expression is not a method invoke expression.");
             return methodCallExpression.Method.Name;
