@@ -60,6 +60,12 @@ namespace Tests
             listener.Run();
             try
             {
+                // A second listener finds the port in use and tells its caller.
+                using (SocketListener second = new SocketListener())
+                {
+                    Assert.Throws<SocketException>(() => second.Run());
+                }
+
                 using (TcpClient client = Connect())
                 {
                     var writer = new BinaryWriter(client.GetStream());

@@ -22,8 +22,13 @@ namespace CommunicationServerLib
 
         public void Run()
         {
-            // Run works once only. A second call throws ThreadStateException, and after Close the
-            // thread field is null.
+            // Run works once only. A second call throws (a SocketException while the first listener
+            // holds the port), and after Close the thread field is null.
+            // The listener starts on the caller's thread, so a port in use throws to the caller and
+            // a Close right after Run finds the listener to stop.
+            TcpListener listener = new TcpListener(IPAddress.Any, 9999);
+            listener.Start();
+            m_Listener = listener;
             m_Thread.Start();
         }
 
@@ -63,13 +68,8 @@ namespace CommunicationServerLib
 
         private void WaitForConnection()
         {
-            // The listener is created on the worker thread. A Close that runs before this line
-            // finds it null and only aborts the thread.
-            m_Listener = new TcpListener(IPAddress.Any, 9999);
             try
             {
-                m_Listener.Start();
-
                 // Each accepted socket is passed on and the loop accepts the next; only a socket
                 // error ends it.
                 while(true)
