@@ -247,6 +247,23 @@ namespace Tests
         }
 
         [Fact]
+        public void ACommandCutShortOrNotWellFormedIsNotProcessed()
+        {
+            var sent = new MemoryStream();
+            ((ITransferObject)new Command(NewCommand(CommandTypes.TerminalInfo).GetCommandDocument())).Send(new BinaryWriter(sent));
+            var cut = new BinaryReader(new MemoryStream(sent.ToArray(), 0, (int)sent.Length - 5));
+            Assert.Equal(MessageType.Command, (MessageType)cut.ReadInt32());
+            Assert.Throws<EndOfStreamException>(() => ((ITransferObject)new Command(null)).Receive(cut));
+
+            var broken = new MemoryStream();
+            var writer = new BinaryWriter(broken);
+            writer.Write(9L);
+            writer.Write(System.Text.Encoding.ASCII.GetBytes("<CommandR"));
+            broken.Position = 0;
+            Assert.Throws<XmlException>(() => ((ITransferObject)new Command(null)).Receive(new BinaryReader(broken)));
+        }
+
+        [Fact]
         public void TransferFileWritesTheSameBytesAtTheTargetPath()
         {
             string source = NewFile("source.bin", new string('a', 10000));

@@ -201,7 +201,7 @@ namespace CommunicationServer.Protocols
 
         private CommandTypes GetCommandTypeInAttribute(string attribute)
         {
-            if (RootNode == null)
+            if (RootNode == null || RootNode.GetAttribute(attribute) == string.Empty)
             {
                 return CommandTypes.None;
             }

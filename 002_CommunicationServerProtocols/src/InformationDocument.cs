@@ -95,6 +95,10 @@ namespace CommunicationServer.Protocols
             }
             catch (System.Exception)
             {
+                // A message that can't be read whole is neither loaded nor processed: the caller
+                // gets the error.
+                memoryStream = null;
+                throw;
             }
             finally
             {
@@ -108,14 +112,16 @@ namespace CommunicationServer.Protocols
                     }
                     catch(XmlException)
                     {
+                        // Nor is a document that is not well-formed.
+                        throw;
                     }
                     finally
                     {
                         memoryStream.Flush();
                         memoryStream.Close();
-                        
-                        ProcessCommand();
                     }
+
+                    ProcessCommand();
                 }
             }
         }
@@ -133,7 +139,7 @@ namespace CommunicationServer.Protocols
                 int bytesRead = inStream.Read(m_Buffer, 0, bytesToRead);
                 if (bytesRead <= 0)
                 {
-                    break;
+                    throw new EndOfStreamException();
                 }
                 outStrem.Write(m_Buffer, 0, bytesRead);
                 filelength = filelength - bytesRead;

@@ -684,10 +684,13 @@ namespace CommunicationServer.Protocols
             string freeSpace = "Could not retrieve free space";
             try
             {
-                GetDiskFreeSpace(drive, out sectorsPerCluster, 
+                if (!GetDiskFreeSpace(drive, out sectorsPerCluster, 
                                         out bytesPerSector, 
                                         out numberOfFreeClusters, 
-                                        out totalNumberOfClusters);
+                                        out totalNumberOfClusters))
+                {
+                    return freeSpace;
+                }
                 decimal freeSpaceInBytes = (decimal)((long)numberOfFreeClusters * sectorsPerCluster * bytesPerSector) / 1024 / 1024 / 1024;
                 freeSpace = string.Format("{0} GB", freeSpaceInBytes.ToString());
             }
