@@ -13,7 +13,6 @@ namespace Weldera.EPC.UDPCommunication
         #region Members
         TcpListener m_Listener;
         Thread m_Thread;
-        Socket m_Socket;
         #endregion
 
         #region Function members
@@ -23,12 +22,11 @@ namespace Weldera.EPC.UDPCommunication
         internal void ConnectionRequest(Socket socket, TcpListener listener)
         {
             CommandExecutor.VerboseLog("SocketServer ConnectionRequest");
-            m_Socket = socket;
             m_Listener = listener;
 
 
             // Each worker is handed its own socket, so a later connection can't take the place of
-            // an earlier one in m_Socket.
+            // an earlier one.
             ThreadStart myThreadDelegate = new ThreadStart(() => Execute(socket));
             m_Thread = new Thread(myThreadDelegate);
             m_Thread.Name = "SocketServerBackground";
