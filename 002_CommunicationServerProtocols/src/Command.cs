@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Xml;
+using CommunicationServer.Protocols.Interfaces;
 using CommunicationServer.Protocols.Interfaces.Events;
 
 namespace CommunicationServer.Protocols
@@ -269,8 +270,7 @@ namespace CommunicationServer.Protocols
                 try
                 {
                     // Do they have a function library?
-                    CommunicationServer.Protocols.Interfaces.ICOMHelper com = COMHelperFactory.CreateComHelper(fileWithPath, true);
-                    using (com)
+                    using (ICOMHelper com = COMHelperFactory.CreateComHelper(fileWithPath, true))
                     {
                         if (com.ShouldSelfRegister())
                         {

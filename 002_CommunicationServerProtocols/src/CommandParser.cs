@@ -43,10 +43,9 @@ namespace CommunicationServer.Protocols
         private XmlDocument InitializeCommandDocument()
         {
             XmlDocument document = new XmlDocument();
-            XmlElement root;
 
             XmlDeclaration xmlDeclaration = document.CreateXmlDeclaration("1.0", "utf-8", null);
-            root = document.CreateElement(RootNodeName);
+            XmlElement root = document.CreateElement(RootNodeName);
 
             document.InsertBefore(xmlDeclaration, document.DocumentElement);
             document.AppendChild(root);

@@ -21,7 +21,7 @@ namespace CommunicationServer.Protocols
 
         public static bool IsDatabaseFile(string filePath)
         {
-            return File.Exists(filePath) && Path.GetExtension(filePath).Equals(string.Format(".{0}", "sdf"), StringComparison.OrdinalIgnoreCase);
+            return File.Exists(filePath) && Path.GetExtension(filePath).Equals(".sdf", StringComparison.OrdinalIgnoreCase);
         }
 
         public void AddSystemTablesInfo(XmlElement parentElement)

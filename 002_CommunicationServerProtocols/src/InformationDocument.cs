@@ -108,12 +108,9 @@ namespace CommunicationServer.Protocols
                     memoryStream.Position = 0;
                     try
                     {
+                        // Nor is a document that is not well-formed: its XmlException reaches the
+                        // caller.
                         m_XmlDocument.Load(memoryStream);
-                    }
-                    catch(XmlException)
-                    {
-                        // Nor is a document that is not well-formed.
-                        throw;
                     }
                     finally
                     {
@@ -130,19 +127,19 @@ namespace CommunicationServer.Protocols
 
         #region Private methods
 
-        private void CopyStream(Stream inStream, Stream outStrem, long filelength)
+        private void CopyStream(Stream inStream, Stream outStream, long fileLength)
         {
             int bytesToRead = 0;
-            while (filelength > 0)
+            while (fileLength > 0)
             {
-                bytesToRead = (BufferLength > filelength) ? (int)filelength : BufferLength;
+                bytesToRead = (BufferLength > fileLength) ? (int)fileLength : BufferLength;
                 int bytesRead = inStream.Read(m_Buffer, 0, bytesToRead);
                 if (bytesRead <= 0)
                 {
                     throw new EndOfStreamException();
                 }
-                outStrem.Write(m_Buffer, 0, bytesRead);
-                filelength = filelength - bytesRead;
+                outStream.Write(m_Buffer, 0, bytesRead);
+                fileLength = fileLength - bytesRead;
             }
         }
 

@@ -81,7 +81,7 @@ namespace CommunicationServer.Protocols
 
             if (!HasSystemInformation)
             {
-                IsPC = !(IsWinCEPlatform);
+                IsPC = !IsWinCEPlatform;
                 XmlElement systemInformationElement = AddNode(RootNode, TerminalInfoPart.SystemInformation.ToString(),
                                             "Name", TerminalInfoPart.SystemInformation.ToString(), true);
                 foreach (KeyValuePair<string, string> keyValue in GetSystemInformation())
@@ -168,7 +168,6 @@ namespace CommunicationServer.Protocols
 
         private string GetImageVersion()
         {
-            string versionString = string.Empty;
             if (IsWinCEPlatform)
             {
                 // Use the API first since this is the prefered way of retrieving the information.
@@ -209,7 +208,7 @@ namespace CommunicationServer.Protocols
             }
 
             // If either the API fails, or it's not found or we are not on a CE platform, return empty string.
-            return versionString;
+            return string.Empty;
         }
 
     
@@ -222,7 +221,7 @@ namespace CommunicationServer.Protocols
         private static extern bool BeHWAPI_GetImageVersionString(ushort[] lpsz, int nBufferSize);
 
         [DllImport("BeHwApi", EntryPoint = "GetImageVersion")]
-        private static extern int BeHWAPI_GetImageVersion(ref int varsionMajor, ref int varsionMinor,
+        private static extern int BeHWAPI_GetImageVersion(ref int versionMajor, ref int versionMinor,
                                                           ref int versionBuild);
 
         #endregion
@@ -653,8 +652,8 @@ namespace CommunicationServer.Protocols
             List<string> myDrives = new List<string>();
             try
             {
-                char[] driveBuffer = new char[MaxDrvivesBufferLength];
-                uint length = GetLogicalDriveStrings(MaxDrvivesBufferLength, driveBuffer);
+                char[] driveBuffer = new char[MaxDrivesBufferLength];
+                uint length = GetLogicalDriveStrings(MaxDrivesBufferLength, driveBuffer);
                 if (length == 0)
                 {
                     return myDrives; 
@@ -691,8 +690,8 @@ namespace CommunicationServer.Protocols
                 {
                     return freeSpace;
                 }
-                decimal freeSpaceInBytes = (decimal)((long)numberOfFreeClusters * sectorsPerCluster * bytesPerSector) / 1024 / 1024 / 1024;
-                freeSpace = string.Format("{0} GB", freeSpaceInBytes.ToString());
+                decimal freeSpaceInGigabytes = (decimal)((long)numberOfFreeClusters * sectorsPerCluster * bytesPerSector) / 1024 / 1024 / 1024;
+                freeSpace = string.Format("{0} GB", freeSpaceInGigabytes);
             }
             catch (Exception)
             {
@@ -713,9 +712,9 @@ namespace CommunicationServer.Protocols
 
         #region Dll import
 
-        private const int MaxDrvivesBufferLength = 512;
+        private const int MaxDrivesBufferLength = 512;
 
-        [DllImport("kernel32.dll", SetLastError = true, CharSet = global::System.Runtime.InteropServices.CharSet.Auto)]
+        [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Auto)]
         private static extern bool GetDiskFreeSpace(
               string lpRootPathName,
          out uint lpSectorsPerCluster,
@@ -832,12 +831,11 @@ namespace CommunicationServer.Protocols
         {
             if (Environment.OSVersion.Platform != PlatformID.WinCE)
             {
-                return System.IO.File.GetLastWriteTime(file).ToString("o");
+                return File.GetLastWriteTime(file).ToString("o");
             }
             else
             {
-                DateTime utcTime = TransferFile.GetLastWriteTimeUtc(file);
-                return utcTime.ToString("o");
+                return TransferFile.GetLastWriteTimeUtc(file).ToString("o");
             }
         }
 
