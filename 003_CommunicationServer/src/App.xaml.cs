@@ -20,7 +20,7 @@ namespace CommunicationServer
         }
 
         [DllImport("kernel32.dll", EntryPoint = "CreateMutex", SetLastError = true)]
-        private static extern int CreateMutex(IntPtr lpMutexAttributes, Boolean bInitiaOwner, string lpName);
+        private static extern int CreateMutex(IntPtr lpMutexAttributes, Boolean bInitialOwner, string lpName);
 
         [DllImport("kernel32.dll")]
         public static extern uint SetErrorMode(uint uMode);
@@ -91,9 +91,7 @@ namespace CommunicationServer
             CreateMutex(IntPtr.Zero, true, "CommunicationServer");
             // CreateMutex returns a handle even when the name already exists, so only the last
             // error tells the two cases apart. True means another copy holds the name.
-            bool alreadyOpen = Marshal.GetLastWin32Error() == (int)CREATEMUTEX.ERROR_ALREADY_EXISTS;
-
-            return alreadyOpen;
+            return Marshal.GetLastWin32Error() == (int)CREATEMUTEX.ERROR_ALREADY_EXISTS;
         }
 
         private static void CreateListener()

@@ -1,6 +1,5 @@
 using NeoBootstrapperApp.Services;
 using System.Diagnostics;
-using System.Reflection;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 
@@ -35,8 +34,7 @@ namespace NeoBootstrapperApp
             var handler = PropertyChanged;
             if(handler != null)
             {
-                var e = new PropertyChangedEventArgs(propertyName);
-                handler(this, e);
+                handler(this, new PropertyChangedEventArgs(propertyName));
             }
         }
     }
