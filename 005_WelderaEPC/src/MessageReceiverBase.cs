@@ -136,9 +136,9 @@ namespace Weldera.EPC
                     // so they alone never stop the loop.
                     FireError(new ErrorEventArgs(invalidOpEx));
                 }
-                catch (IOException ioExcp)
+                catch (IOException ioException)
                 {
-                    FireError(new ErrorEventArgs(ioExcp));
+                    FireError(new ErrorEventArgs(ioException));
                     // Only IO errors count toward the limit; on the third in a row the loop exits.
                     reads--;
 

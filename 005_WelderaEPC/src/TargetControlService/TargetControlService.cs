@@ -37,8 +37,8 @@ namespace Weldera.EPC.TargetControlService
 	    /// <summary>
 	    /// Lets OnStop tear down the UDP server only after StartupUdpServer has released the lock.
 	    /// </summary>
-	    private readonly ReaderWriterLockSlim m_ReadersWriterLock = new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion);
-        private const int TimeBeforeDesktopAppeares = 5000;
+	    private readonly ReaderWriterLockSlim m_ReaderWriterLock = new ReaderWriterLockSlim(LockRecursionPolicy.NoRecursion);
+        private const int TimeBeforeDesktopAppears = 5000;
 
 	    public TargetControlService()
         {
@@ -73,7 +73,7 @@ namespace Weldera.EPC.TargetControlService
         private void StartupUdpServer()
         {
 	        CommandExecutor.VerboseLog("CreateUDPServer");
-	        m_ReadersWriterLock.EnterWriteLock();
+	        m_ReaderWriterLock.EnterWriteLock();
 	        try
 	        {
 	            // An OnStop that came first has cancelled, and a server made now would never be
@@ -90,7 +90,7 @@ namespace Weldera.EPC.TargetControlService
 	        }
 	        finally
 	        {
-	            m_ReadersWriterLock.ExitWriteLock();
+	            m_ReaderWriterLock.ExitWriteLock();
 	        }
 	        CommandExecutor.VerboseLog("CreateUDPServer done");
 	    }
@@ -137,7 +137,7 @@ namespace Weldera.EPC.TargetControlService
         private static bool InitialWait(CancellationToken token)
         {
             CommandExecutor.VerboseLog("Giving time for desktop to appear");
-            if (token.WaitHandle.WaitOne(TimeBeforeDesktopAppeares)) return true;
+            if (token.WaitHandle.WaitOne(TimeBeforeDesktopAppears)) return true;
             return false;
         }
 
@@ -209,7 +209,7 @@ namespace Weldera.EPC.TargetControlService
             }
 
 			// If the lock is not obtained within 2000 ms, the UDP server is left running.
-			if(m_ReadersWriterLock.TryEnterWriteLock(TimeSpan.FromMilliseconds(TaskWaitTime)))
+			if(m_ReaderWriterLock.TryEnterWriteLock(TimeSpan.FromMilliseconds(TaskWaitTime)))
 			{
 				if(m_Started)
 				{
@@ -217,7 +217,7 @@ namespace Weldera.EPC.TargetControlService
 					KillUDPServer();
 				}
 
-				m_ReadersWriterLock.ExitWriteLock();
+				m_ReaderWriterLock.ExitWriteLock();
 			}
         }
 

@@ -27,8 +27,7 @@ namespace Weldera.EPC.UDPCommunication
 
             // Each worker is handed its own socket, so a later connection can't take the place of
             // an earlier one.
-            ThreadStart myThreadDelegate = new ThreadStart(() => Execute(socket));
-            m_Thread = new Thread(myThreadDelegate);
+            m_Thread = new Thread(() => Execute(socket));
             m_Thread.Name = "SocketServerBackground";
             m_Thread.IsBackground = true;
             m_Thread.Start();

@@ -74,17 +74,16 @@ namespace Weldera.EPC.UDPCommunication
             CommandExecutor.VerboseLog("UDPSocketServer Start");
             if (IsOpen) return;
 
-            this.m_CommandParser = new Weldera.EPC.UDPCommunication.CommandParser();
+            this.m_CommandParser = new CommandParser();
             m_CommandParser.ReplyCreated += OnCommandParserReplyCreated;
 
-            this.m_UdpListener = new System.Net.Sockets.UdpClient(9999);
+            this.m_UdpListener = new UdpClient(9999);
             this.m_IsOpen = true;
             this.m_UdpListener.EnableBroadcast = true;
 
 
             StopThread = false;
-            ThreadStart myThreadDelegate = new ThreadStart(ExecuteListener);
-            m_WorkerThread = new Thread(myThreadDelegate);
+            m_WorkerThread = new Thread(ExecuteListener);
             m_WorkerThread.Name = "UdpRecieveThread";
             m_WorkerThread.IsBackground = true;
 
@@ -153,7 +152,7 @@ namespace Weldera.EPC.UDPCommunication
             }
 
             CommandExecutor.VerboseLog("UDPSocketServer going into ExecuteListener loop");
-            while (StopThread != true && m_UdpListener != null)
+            while (!StopThread && m_UdpListener != null)
             {
                 try
                 {
@@ -161,14 +160,14 @@ namespace Weldera.EPC.UDPCommunication
                     byte[] receivedBytes = m_UdpListener.Receive(ref endPoint);
                     
                     // Convert received bytes to string, the part after ";unicode;" is decoded as unicode
-                    string receiveString = System.Text.Encoding.ASCII.GetString(receivedBytes, 0, receivedBytes.Length);
+                    string receiveString = Encoding.ASCII.GetString(receivedBytes, 0, receivedBytes.Length);
                     
-                    int posOfChangelanguage = receiveString.IndexOf(";unicode;");
-                    if (posOfChangelanguage >= 0) {
+                    int posOfUnicode = receiveString.IndexOf(";unicode;");
+                    if (posOfUnicode >= 0) {
                         CommandExecutor.VerboseLog("UDPSocketServer ExecuteListener reformatting unicode message");
-                        posOfChangelanguage += ";unicode;".Length;
-                        receiveString = System.Text.Encoding.ASCII.GetString(receivedBytes, 0, posOfChangelanguage);
-                        receiveString += System.Text.Encoding.Unicode.GetString(receivedBytes, posOfChangelanguage, receivedBytes.Length - posOfChangelanguage);
+                        posOfUnicode += ";unicode;".Length;
+                        receiveString = Encoding.ASCII.GetString(receivedBytes, 0, posOfUnicode);
+                        receiveString += Encoding.Unicode.GetString(receivedBytes, posOfUnicode, receivedBytes.Length - posOfUnicode);
                     }
                     RaiseCommandRecieved(receiveString, endPoint);
                 }
@@ -232,14 +231,14 @@ namespace Weldera.EPC.UDPCommunication
             {
                 try
                 {
-                    IPAddress[] subnetBroadcastAdresses = SubnetBroadcastAddresses;
+                    IPAddress[] subnetBroadcastAddresses = SubnetBroadcastAddresses;
 
                     // If there isn't a NIC, the address will be null, which will blow up in the UDPClient.
-                    if (subnetBroadcastAdresses.Any())
+                    if (subnetBroadcastAddresses.Any())
                     {
                         m_HasFoundNics = true;
                         m_BroadCastAddresses =
-                            subnetBroadcastAdresses.Select(ipAdress => ipAdress.ToString()).ToArray();
+                            subnetBroadcastAddresses.Select(ipAddress => ipAddress.ToString()).ToArray();
                         CommandExecutor.VerboseLog("Broadcastadresses: " + string.Join(",", m_BroadCastAddresses));
                     }
                     else
@@ -326,7 +325,7 @@ namespace Weldera.EPC.UDPCommunication
                 byte[] addressBytes = address.GetAddressBytes();
                 byte[] maskBytes = mask.GetAddressBytes();
 
-                byte[] broadcastBytes = new byte[maskBytes.GetLength(0)];
+                byte[] broadcastBytes = new byte[maskBytes.Length];
 
                 int i = 0;
                 foreach (byte maskByte in maskBytes)

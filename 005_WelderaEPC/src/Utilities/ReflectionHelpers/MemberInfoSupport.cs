@@ -14,7 +14,7 @@ namespace Weldera.EPC.Utilities.ReflectionHelpers
 
         public static string ExtractPropertyName<TM>(Expression<Func<T, TM>> expressionProvider)
         {
-            return MemberInfoSupport.InternalExtractPropertyMember<Func<T, TM>>(expressionProvider).Name;
+            return MemberInfoSupport.InternalExtractPropertyMember(expressionProvider).Name;
         }
 
         public static PropertyInfo ExtractPropertyMember<TM>(Expression<Func<T, TM>> expressionProvider)
